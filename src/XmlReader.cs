@@ -5,6 +5,8 @@ using Mono.Xml;
 using System.Reflection;
 
 using System;
+using System.Collections;
+using System.Globalization;
 
 namespace LanbeRa
 {
@@ -46,7 +48,7 @@ namespace LanbeRa
 			securityParser.LoadXml(xmlText);
 			SecurityElement root = securityParser.ToXml();
 
-			foreach (SecurityElement elem in root.Children) {
+			foreach (SecurityElement elem in root.Children ?? new ArrayList()) {
 				TRECORD record = GetData<TRECORD>(elem);
 
 				try {
@@ -66,7 +68,7 @@ namespace LanbeRa
 			SecurityElement root = securityParser.ToXml ();
 			Type rt = typeof(TRECORD);
 			
-			foreach (SecurityElement elem in root.Children) {
+			foreach (SecurityElement elem in root.Children ?? new ArrayList()) {
 				TRECORD record = GetData<TRECORD> (elem);				
 				try {
 					// The key is read from the already filled record by field name; a missing
@@ -94,13 +96,13 @@ namespace LanbeRa
 			List<string> lstData = new List<string>();
 			List<string> errors = new List<string>();
 			
-			foreach (SecurityElement elem in root.Children) {
+			foreach (SecurityElement elem in root.Children ?? new ArrayList()) {
 				Type rt  = typeof(TRECORD);
 				FieldInfo[] fis = rt.GetFields();
 				int length = fis.Length;
 				TRECORD record = new TRECORD();
 				
-				foreach (SecurityElement com in elem.Children) {
+				foreach (SecurityElement com in elem.Children ?? new ArrayList()) {
 					// Fields are matched by child element tag here, whereas GetData matches them
 					// by attribute name.
 					FieldInfo field  = rt.GetField(com.Tag);
@@ -149,10 +151,13 @@ namespace LanbeRa
 			
 			char[] charArray = data.ToCharArray();
 			for(int index = data.IndexOf(color_pre);index >= 0; index = data.IndexOf(color_pre, index + 1)) {
+				// An opening tag with no '}' six characters after "{color=#" is left as it is.
+				if (index + color_pre.Length + 6 >= data.Length || data[index + color_pre.Length + 6] != '}') {
+					continue;
+				}
 				charArray[index] = '<';
 				// Turns the trailing '}' of "{color=#" plus six hex digits into '>', giving
-				// "<color=#RRGGBB>"; the '{' at index becomes '<'. Only six digits are assumed, so
-				// a longer color code leaves its brace in place.
+				// "<color=#RRGGBB>"; the '{' at index becomes '<'.
 				charArray[index + color_pre.Length + 6] = '>';
 			}
 			for(int index = data.IndexOf(color_next);index >= 0; index = data.IndexOf(color_next, index + 1)) {
@@ -190,7 +195,7 @@ namespace LanbeRa
 			else if (fi.FieldType == typeof(float[])) {
 				float[] value = new float[data.Count];
 				for (int i = 0; i < data.Count; i++) {
-					bRet |= float.TryParse(data[i], out value[i]);
+					bRet |= float.TryParse(data[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value[i]);
 				}
 				fi.SetValue(obj, value);
 			}
@@ -219,7 +224,7 @@ namespace LanbeRa
 			else if (fi.FieldType == typeof(double[])) {
 				double[] value = new double[data.Count];
 				for (int i = 0; i < data.Count; i++) {
-					bRet |= double.TryParse(data[i], out value[i]);
+					bRet |= double.TryParse(data[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value[i]);
 				}
 				fi.SetValue(obj, value);
 			}
@@ -267,7 +272,7 @@ namespace LanbeRa
 			}
 			else if (fi.FieldType == typeof(float)) {
 				float value = 0.0f;
-				bRet = float.TryParse(data, out value);
+				bRet = float.TryParse(data, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
 				fi.SetValue(obj, value);
 			}
 			else if (fi.FieldType == typeof(bool)) {
@@ -295,7 +300,7 @@ namespace LanbeRa
             }
 			else if (fi.FieldType == typeof(double)) {
 				double value = 0;
-				bRet = double.TryParse(data, out value);
+				bRet = double.TryParse(data, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
 				fi.SetValue(obj, value);
 			}
 			else if (fi.FieldType == typeof(byte)) {

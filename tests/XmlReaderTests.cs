@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using LanbeRa;
 using Xunit;
@@ -68,6 +69,8 @@ namespace LanbeRa.Tests
 			Assert.Equal(2.5f, list[0].price);
 			Assert.Equal("c", list[1].name);
 			Assert.Equal(0f, list[1].price);
+			XmlReader.ReadXmlData("<rows/>", list);
+			Assert.Equal(2, list.Count);
 		}
 
 		[Fact]
@@ -77,18 +80,22 @@ namespace LanbeRa.Tests
 			XmlReader.ReadXmlData(Rows, "id", dict);
 			Assert.Equal(new[] { 1, 2 }, dict.Keys);
 			Assert.Equal("c", dict[2].name);
+			XmlReader.ReadXmlData("<rows/>", "id", dict);
+			Assert.Equal(2, dict.Count);
 		}
 
 		[Fact]
 		public void SerializeDataReadsChildElementsArraysAndColour()
 		{
-			string xml = "<rows><row><id>7</id><name>{color=#FF0000}red{/color} and {color=#00FF00}green{/color}</name><tags><v>a</v><v>b</v></tags></row></rows>";
+			string xml = "<rows><row><id>7</id><name>{color=#FF0000}red{/color} and {color=#00FF00}green{/color}</name><tags><v>a</v><v>b</v></tags></row><row/></rows>";
 			List<Row> rows = null;
 			Assert.Equal("", Errors(() => rows = XmlReader.ReadXmlTest_SerializeData<Row>(xml, true)));
-			Assert.Single(rows);
+			Assert.Equal(2, rows.Count);
 			Assert.Equal(7, rows[0].id);
+			Assert.Null(rows[1].name);
 			Assert.Equal("<color=#FF0000>red</color> and <color=#00FF00>green</color>", rows[0].name);
 			Assert.Equal(new[] { "a", "b" }, rows[0].tags);
+			Assert.Empty(XmlReader.ReadXmlTest_SerializeData<Row>("<rows/>"));
 		}
 
 		[Fact]
@@ -123,6 +130,19 @@ namespace LanbeRa.Tests
 			Assert.Equal(new short[] { -1 }, r.sh);
 			Assert.Equal(new[] { 1.25 }, r.d);
 			Assert.Equal(new byte[] { 9 }, r.by);
+		}
+
+		[Fact]
+		public void DotDecimalNumbersAreReadAlikeInACommaDecimalCulture()
+		{
+			CultureInfo saved = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try {
+				SetFieldConvertsEachScalarTypeAndBoolFromNumber();
+				SetFieldArrayConvertsEachArrayType();
+			} finally {
+				CultureInfo.CurrentCulture = saved;
+			}
 		}
 
 		[Fact]
