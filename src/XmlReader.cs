@@ -98,8 +98,6 @@ namespace LanbeRa
 			
 			foreach (SecurityElement elem in root.Children ?? new ArrayList()) {
 				Type rt  = typeof(TRECORD);
-				FieldInfo[] fis = rt.GetFields();
-				int length = fis.Length;
 				TRECORD record = new TRECORD();
 				
 				foreach (SecurityElement com in elem.Children ?? new ArrayList()) {
